@@ -1,0 +1,4 @@
+namespace Drarovik.Software.Networking
+{
+    public delegate void FileDownloadCompletedEventHandler(object sender, FileDownloadCompletedEventArgs e);
+}

@@ -1,0 +1,4 @@
+namespace Drarovik.Software.Networking
+{
+    public delegate void FileDownloadStatusChangedEventHandler(object sender, FileDownloadStatusChangedEventArgs e); 
+}
