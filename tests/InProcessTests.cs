@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Threading;
 using CustomStorage;
 using Drarovik.Software.Networking;
 using YouTubeGrabber.SoftwareProtection;
@@ -71,6 +72,27 @@ namespace YouTubeGrabber.Tests
 
             Assert.Equal("Invalid response received. Please try again later.", messages[messages.Count - 1]);
             Assert.Equal(0, completed);
+        }
+
+        [Fact]
+        public void AbortedDownloadClosesTheFileAndSaysItIsCancelled()
+        {
+            string file = Path.Combine(StandIn.NewFolder(), "clip.flv");
+            FileDownloader downloader = new FileDownloader();
+            List<string> messages = new List<string>();
+            int completed = 0;
+            downloader.DownloadStatusChanged += (sender, e) => messages.Add(e.Message);
+            downloader.DownloadCompleted += (sender, e) => completed++;
+            // As DownloadStatus does on Cancel: the progress handler aborts the downloading thread.
+            downloader.DownloadProgressChanged += (sender, e) => Thread.CurrentThread.Abort();
+
+            Thread thread = new Thread(() => downloader.Download(site.Proxy + "/videoplayback?v=clip.flv", file));
+            thread.Start();
+            thread.Join();
+
+            Assert.Equal("File download cancelled.", messages[messages.Count - 1]);
+            Assert.Equal(0, completed);
+            new FileStream(file, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Close();
         }
 
         [Fact]

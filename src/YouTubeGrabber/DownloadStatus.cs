@@ -317,12 +317,15 @@ namespace YouTubeGrabber
 
 			CopyDestinationFile( strTempFFmpegFile, true );
 
+			// On the window's own thread, as in downloader_DownloadProgressChanged.
+			Invoke( (MethodInvoker) delegate {
 			buttonCancel.Text = "Close";
 			buttonCancel.Enabled = true;
 			// timerKillApp treats an enabled Play button as the sign that conversion has finished.
 			buttonPlay.Enabled = true;
 			labelDownloadProgress.Text = "Complete";
 			this.Text = "Complete";
+			} );
 			Thread.CurrentThread.Abort();
 		}
 
@@ -347,11 +350,14 @@ namespace YouTubeGrabber
 
 		private void downloader_DownloadCompleted(object sender, Drarovik.Software.Networking.FileDownloadCompletedEventArgs e)
 		{
+			// On the window's own thread, as in downloader_DownloadProgressChanged.
+			Invoke( (MethodInvoker) delegate {
 			// Conversion gives no percentage, so the bar is shown full.
 			this.progressBar1.Value = 100;
 			labelDownloadProgress.Text = "Download complete... Converting video";
 			this.Text = "Converting " + structFileInfo.Title;
 			buttonCancel.Enabled = false;
+			} );
 
 			Thread t = new Thread(new ThreadStart(this.ConvertFile));
 			t.Start();
@@ -389,11 +395,15 @@ namespace YouTubeGrabber
 			else
 				strkBTotal = Convert.ToString(totalFile) + " KB";
 		
+			// The window is changed on its own thread only: Mono's Windows Forms fails when
+			// another thread changes it while it paints.
+			Invoke( (MethodInvoker) delegate {
 			// ProgressBar.Value throws unless the value is within 0 to 100.
 			progressBar1.Value = e.ProgressPercentage;
 			labelDownloadProgress.Text = strKbReceived + " of " + strkBTotal;
 			this.progressBar1.Refresh();
 			this.Text = e.ProgressPercentage + "% of " + structFileInfo.Title;
+			} );
 		}
 
 		private void buttonCancel_Click(object sender, System.EventArgs e)

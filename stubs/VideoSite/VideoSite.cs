@@ -29,41 +29,48 @@ namespace VideoSite
             {
                 using (TcpClient client = listener.AcceptTcpClient())
                 {
-                    NetworkStream stream = client.GetStream();
-                    string[] requestLine = ReadLine(stream).Split(' ');
-                    if (requestLine.Length < 3)
-                        continue;
-                    int contentLength = 0;
-                    string header;
-                    while ((header = ReadLine(stream)) != "")
+                    try
                     {
-                        if (header.StartsWith("Content-Length:", StringComparison.OrdinalIgnoreCase))
-                            contentLength = int.Parse(header.Substring(15).Trim());
-                    }
-                    for (int i = 0; i < contentLength; i++)
-                        stream.ReadByte();
+                        NetworkStream stream = client.GetStream();
+                        string[] requestLine = ReadLine(stream).Split(' ');
+                        if (requestLine.Length < 3)
+                            continue;
+                        int contentLength = 0;
+                        string header;
+                        while ((header = ReadLine(stream)) != "")
+                        {
+                            if (header.StartsWith("Content-Length:", StringComparison.OrdinalIgnoreCase))
+                                contentLength = int.Parse(header.Substring(15).Trim());
+                        }
+                        for (int i = 0; i < contentLength; i++)
+                            stream.ReadByte();
 
-                    Uri url = new Uri(new Uri("http://127.0.0.1:" + port), requestLine[1]);
-                    Console.WriteLine(requestLine[0] + " " + url);
-                    string name = HttpUtility.ParseQueryString(url.Query)["v"];
-                    string file = name == null ? null : Path.Combine(folder, name);
-                    if (requestLine[0] == "GET" && url.AbsolutePath == "/watch")
-                    {
-                        string page = "<html><head><title>" + name + "</title></head><body>\n<script>\nvar img = new Image();\n";
-                        if (File.Exists(file))
-                            page += "img.src = \"http:\\/\\/" + url.Authority + "\\/generate_204?v=" + name + "\\u0026itag=5\";\n";
-                        Answer(stream, "200 OK", "text/html", Encoding.UTF8.GetBytes(page + "</script>\n</body></html>\n"));
+                        Uri url = new Uri(new Uri("http://127.0.0.1:" + port), requestLine[1]);
+                        Console.WriteLine(requestLine[0] + " " + url);
+                        string name = HttpUtility.ParseQueryString(url.Query)["v"];
+                        string file = name == null ? null : Path.Combine(folder, name);
+                        if (requestLine[0] == "GET" && url.AbsolutePath == "/watch")
+                        {
+                            string page = "<html><head><title>" + name + "</title></head><body>\n<script>\nvar img = new Image();\n";
+                            if (File.Exists(file))
+                                page += "img.src = \"http:\\/\\/" + url.Authority + "\\/generate_204?v=" + name + "\\u0026itag=5\";\n";
+                            Answer(stream, "200 OK", "text/html", Encoding.UTF8.GetBytes(page + "</script>\n</body></html>\n"));
+                        }
+                        else if (requestLine[0] == "GET" && url.AbsolutePath == "/videoplayback" && File.Exists(file))
+                            Answer(stream, "200 OK", "video/x-flv", File.ReadAllBytes(file));
+                        else if (requestLine[0] == "POST" && url.AbsolutePath == "/WebService/RegistrationService.asmx")
+                            Answer(stream, "200 OK", "text/xml; charset=utf-8", Encoding.UTF8.GetBytes(
+                                "<?xml version=\"1.0\" encoding=\"utf-8\"?>" +
+                                "<soap:Envelope xmlns:soap=\"http://schemas.xmlsoap.org/soap/envelope/\"><soap:Body>" +
+                                "<isRegisteredResponse xmlns=\"http://tempuri.org/\"><isRegisteredResult>false</isRegisteredResult></isRegisteredResponse>" +
+                                "</soap:Body></soap:Envelope>"));
+                        else
+                            Answer(stream, "404 Not Found", "text/plain", Encoding.UTF8.GetBytes("Not found"));
                     }
-                    else if (requestLine[0] == "GET" && url.AbsolutePath == "/videoplayback" && File.Exists(file))
-                        Answer(stream, "200 OK", "video/x-flv", File.ReadAllBytes(file));
-                    else if (requestLine[0] == "POST" && url.AbsolutePath == "/WebService/RegistrationService.asmx")
-                        Answer(stream, "200 OK", "text/xml; charset=utf-8", Encoding.UTF8.GetBytes(
-                            "<?xml version=\"1.0\" encoding=\"utf-8\"?>" +
-                            "<soap:Envelope xmlns:soap=\"http://schemas.xmlsoap.org/soap/envelope/\"><soap:Body>" +
-                            "<isRegisteredResponse xmlns=\"http://tempuri.org/\"><isRegisteredResult>false</isRegisteredResult></isRegisteredResponse>" +
-                            "</soap:Body></soap:Envelope>"));
-                    else
-                        Answer(stream, "404 Not Found", "text/plain", Encoding.UTF8.GetBytes("Not found"));
+                    catch (IOException)
+                    {
+                        // The client went away before the answer was written (Cancel).
+                    }
                 }
             }
         }
