@@ -35,6 +35,12 @@ namespace YouTubeGrabber.Tests
             Assert.Equal(site.Proxy + "/videoplayback?v=clip.flv&itag=5", info.URL);
 
             Assert.Null(new YouTube().GetFLVFile(site.Url("missing.flv")).URL);
+
+            // The link may be https, or relative, which gives no address.
+            File.WriteAllText(Path.Combine(site.VideoFolder, "https.html"), "<title>Clip</title><script>img.src = \"https:\\/\\/videos.example\\/generate_204?v=1\";</script>");
+            Assert.Equal("https://videos.example/videoplayback?v=1", new YouTube().GetFLVFile(site.Url("https.html")).URL);
+            File.WriteAllText(Path.Combine(site.VideoFolder, "relative.html"), "<title>Clip</title><script>img.src = \"\\/generate_204?v=1\";</script>");
+            Assert.Null(new YouTube().GetFLVFile(site.Url("relative.html")).URL);
         }
 
         [Fact]

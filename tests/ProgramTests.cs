@@ -59,6 +59,21 @@ namespace YouTubeGrabber.Tests
         }
 
         [Fact]
+        public void SaysWhenTheEncoderFailsAndCloses()
+        {
+            File.WriteAllText(Path.Combine(site.VideoFolder, "text.flv"), "This is not a video.");
+            string destination = Path.Combine(StandIn.NewFolder(), "text.mp4");
+            using (Process program = StartProgram(site.Url("text.flv"), destination))
+            {
+                WaitForWindow("Conversion failed");
+                Assert.False(File.Exists(destination));
+                Click("Close");
+                Assert.True(program.WaitForExit(30000));
+                End(program);
+            }
+        }
+
+        [Fact]
         public void SavesAmrIn3gpAndSaysWhenItCannotPlay()
         {
             string destination = Path.Combine(StandIn.NewFolder(), "clip.3gp");

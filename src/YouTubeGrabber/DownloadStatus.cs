@@ -249,7 +249,10 @@ namespace YouTubeGrabber
 		{
 			//for some video types, ffmpeg does not like the .mp4 filename extension.  download the
 			//file to the temp folder with a .flv extension and then convert to the .mp4
-			_strTempFileName = Path.GetTempFileName().Replace( ".tmp", ".flv");
+			string strTempFile = Path.GetTempFileName();
+			// Only the name is kept: the empty file that reserved it goes.
+			File.Delete( strTempFile );
+			_strTempFileName = strTempFile.Replace( ".tmp", ".flv");
 			Drarovik.Software.Networking.FileDownloader downloader = new FileDownloader();
 
 			//setup the webclient to use the users proxy server
@@ -314,6 +317,21 @@ namespace YouTubeGrabber
 			// The worker thread blocks until the encoder exits, so the output is complete before
 			// it is copied.
 			proc.WaitForExit();
+
+			// An encoder that fails leaves no file to copy: the temporary files go, the window says
+			// so, and Close ends it.
+			if ( proc.ExitCode != 0 )
+			{
+				File.Delete( _strTempFileName );
+				File.Delete( Application.StartupPath + "\\" + strTempFFmpegFile );
+				Invoke( (MethodInvoker) delegate {
+				buttonCancel.Text = "Close";
+				buttonCancel.Enabled = true;
+				labelDownloadProgress.Text = "Conversion failed";
+				this.Text = "Conversion failed";
+				} );
+				Thread.CurrentThread.Abort();
+			}
 
 			CopyDestinationFile( strTempFFmpegFile, true );
 
@@ -444,6 +462,8 @@ namespace YouTubeGrabber
 
 		private void DownloadStatus_Closing(object sender, System.ComponentModel.CancelEventArgs e)
 		{
+			// As Cancel does: the download thread ends at its next progress event.
+			ExitAllThreads = true;
 			if ( KillAppOnExit )
 				Environment.Exit(0);
 		}

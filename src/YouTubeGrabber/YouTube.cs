@@ -104,7 +104,7 @@ namespace YouTubeGrabber
             reader.Close();
 
             fileInfo.Title = FetchTitleFromHTML(szHTML);
-            fileInfo.Title = fileInfo.Title.Replace("YouTube", "").Replace("\n", "").Replace("\t", "").Replace("-","");
+            fileInfo.Title = fileInfo.Title.Replace("YouTube", "").Replace("\n", "").Replace("\t", "").Trim(' ', '-');
             thePosition = szHTML.IndexOf("img.src");
             endPosition = thePosition < 0 ? -1 : szHTML.IndexOf(";", thePosition);
 
@@ -116,7 +116,11 @@ namespace YouTubeGrabber
 
             szHTML = szHTML.Substring(thePosition, endPosition - thePosition);
 
-            thePosition = szHTML.IndexOf("http:");
+            thePosition = szHTML.IndexOf("http");
+            if (thePosition < 0)
+            {
+                return fileInfo;
+            }
             szHTML = szHTML.Substring(thePosition, szHTML.Length - 1 - thePosition);
             szHTML = szHTML.Replace("\\u0026", "&");
             szHTML = szHTML.Replace("\\", "");

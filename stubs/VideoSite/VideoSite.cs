@@ -2,7 +2,8 @@
 // Start: mono VideoSite.exe FOLDER PORT. It listens on 127.0.0.1:PORT only; the program reaches it
 // as its proxy (http_proxy=http://127.0.0.1:PORT), so it answers whatever host a request names:
 //   GET /watch?v=NAME         a video page for the file NAME in FOLDER, as YouTube.GetFLVFile reads
-//                             it; for a NAME with no file, a page with no video
+//                             it; for a NAME with no file, a page with no video; a NAME.html
+//                             file is served as the page itself
 //   GET /videoplayback?v=NAME the file's bytes; 404 when there is no such file
 //   POST /WebService/RegistrationService.asmx  isRegistered: false for every code, always
 // Each request is written to standard output.
@@ -49,7 +50,9 @@ namespace VideoSite
                         Console.WriteLine(requestLine[0] + " " + url);
                         string name = HttpUtility.ParseQueryString(url.Query)["v"];
                         string file = name == null ? null : Path.Combine(folder, name);
-                        if (requestLine[0] == "GET" && url.AbsolutePath == "/watch")
+                        if (requestLine[0] == "GET" && url.AbsolutePath == "/watch" && File.Exists(file) && file.EndsWith(".html"))
+                            Answer(stream, "200 OK", "text/html", File.ReadAllBytes(file));
+                        else if (requestLine[0] == "GET" && url.AbsolutePath == "/watch")
                         {
                             string page = "<html><head><title>" + name + "</title></head><body>\n<script>\nvar img = new Image();\n";
                             if (File.Exists(file))
