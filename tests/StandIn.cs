@@ -23,7 +23,7 @@ namespace YouTubeGrabber.Tests
 
         public StandIn()
         {
-            Run(Path.Combine(BinFolder, "wdmDX.exe"), "-loglevel error -f lavfi -i nullsrc=s=320x240:d=2,geq=random(1)*255:128:128 -f lavfi -i sine=duration=2 -shortest -q:v 2 \"" + Path.Combine(VideoFolder, "clip.flv") + "\"");
+            Run(Path.Combine(BinFolder, "ffmpeg.exe"), "-loglevel error -f lavfi -i nullsrc=s=320x240:d=2,geq=random(1)*255:128:128 -f lavfi -i sine=duration=2 -shortest -q:v 2 \"" + Path.Combine(VideoFolder, "clip.flv") + "\"");
             TcpListener free = new TcpListener(IPAddress.Loopback, 0);
             free.Start();
             int port = ((IPEndPoint)free.LocalEndpoint).Port;

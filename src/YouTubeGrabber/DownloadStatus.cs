@@ -286,19 +286,19 @@ namespace YouTubeGrabber
 			proc.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
 			proc.StartInfo.CreateNoWindow = true;
 			proc.StartInfo.WorkingDirectory = Application.StartupPath;
-			proc.StartInfo.FileName = "wdmDX.exe";
+			proc.StartInfo.FileName = "ffmpeg.exe";
 
 			//problem converting the downloaded video to wmv video.  this is a flakey hack that makes it work
 			if ( Path.GetExtension( _DestinationFile) == ".wmv" ) 
 				proc.StartInfo.Arguments = " -i \"" + _strTempFileName + "\" -acodec wmav2 -vcodec wmv2 \"" + strTempFFmpegFile + "\"";
 			else if ( Path.GetExtension( _DestinationFile) == ".avi" )
 			{
-				proc.StartInfo.FileName = "wdmDX.exe";
+				proc.StartInfo.FileName = "ffmpeg.exe";
 				proc.StartInfo.Arguments = " -i \"" + _strTempFileName + "\" \"" + strTempFFmpegFile + "\"";
 			}
 			else if ( Path.GetExtension( _DestinationFile) == ".3gp" )
 			{
-				proc.StartInfo.FileName = "wdmDX2.exe";
+				proc.StartInfo.FileName = "ffmpeg2.exe";
 				// AMR output is mono at 8000 Hz, using the second encoder.
 				if ( _SpecialDeviceName == "AMR" )
 					proc.StartInfo.Arguments = "-i \"" + _strTempFileName + "\" -acodec amr_nb -ac 1 -ar 8000 -ab 4 -vcodec mpeg4 -f 3gp \"" + strTempFFmpegFile + "\"";
@@ -307,7 +307,7 @@ namespace YouTubeGrabber
 			}
 			else if ( Path.GetExtension( _DestinationFile) == ".mp4" )
 			{
-				proc.StartInfo.FileName = "wdmDX.exe";
+				proc.StartInfo.FileName = "ffmpeg.exe";
 				proc.StartInfo.Arguments = "-i \"" + _strTempFileName + "\" \"" + strTempFFmpegFile + "\"";
 			}
 			else
