@@ -256,8 +256,7 @@ namespace YouTubeGrabber
 			Drarovik.Software.Networking.FileDownloader downloader = new FileDownloader();
 
 			//setup the webclient to use the users proxy server
-			WebProxy wp = new WebProxy();
-			wp = (WebProxy)WebProxy.GetDefaultProxy();
+			WebProxy wp = WebProxy.GetDefaultProxy();
 			// The user's proxy, with the logged-on user's credentials, is used only when the
 			// system default names an address.
 			if ( wp.Address != null )
